@@ -549,6 +549,8 @@ namespace OutlookGoogleCalendarSync.Services
                 if (!string.IsNullOrEmpty(link.OutlookGlobalId))
                 {
                     seenGlobalIds.Remove(link.OutlookGlobalId);
+                    // The removed item is still in outlookItems; the push phase must not send it back.
+                    skipPush.Add(link.OutlookGlobalId);
                 }
                 report.DeletedInOutlook++;
                 return;
