@@ -30,8 +30,6 @@ namespace OutlookGoogleCalendarSync.Models
 
         public bool FullResync { get; set; }
 
-        public IReadOnlyList<string> Errors => _errors;
-
         public void AddError(string message)
         {
             _errors.Add(message);

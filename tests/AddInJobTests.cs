@@ -41,6 +41,7 @@ namespace OutlookGoogleCalendarSync.Tests
 
                 Assert.Contains("Outlook'ta oluşturulan / güncellenen / silinen: 0 / 0 / 1", second);
                 Assert.Contains("Google'da oluşturulan / güncellenen / silinen: 0 / 0 / 1", second);
+                Assert.DoesNotContain("Hatalar", second);
                 Assert.DoesNotContain(box.Appointments(), item => item.EntryID == outlookItem.EntryID);
             }
         }

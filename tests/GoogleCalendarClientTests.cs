@@ -85,6 +85,31 @@ namespace OutlookGoogleCalendarSync.Tests
             }
         }
 
+        [Fact]
+        public async Task SameContentIsLinkedAndLaterOutlookEditsUpdateGoogle()
+        {
+            using (var box = new Sandbox())
+            {
+                var client = new GoogleCalendarClient();
+                var session = await client.ConnectAsync(box.Settings, CancellationToken.None);
+                var google = await client.InsertAsync(session, Snapshot("Ortak"), CancellationToken.None);
+                var item = box.AddAppointment("Ortak", Start.ToLocalTime());
+                var manager = new SyncManager(box.Outlook, box.Ui);
+
+                var linked = await manager.SynchronizeAsync(null, CancellationToken.None, false);
+                item = box.Appointments().Single();
+                item.Subject = "Ortak (düzenlendi)";
+                item.Save();
+                var edited = await manager.SynchronizeAsync(null, CancellationToken.None, false);
+
+                Assert.Equal(0, linked.CreatedInOutlook + linked.CreatedInGoogle);
+                Assert.Equal(google.Id, item.UserProperties.Find("GoogleEventId").Value);
+                Assert.Equal(1, edited.UpdatedInGoogle);
+                var pulled = await client.PullAsync(session, null, Start.AddDays(-1), Start.AddDays(1), CancellationToken.None);
+                Assert.Equal("Ortak (düzenlendi)", Assert.Single(pulled.Events).Summary);
+            }
+        }
+
         private static CalendarEventSnapshot Snapshot(string subject)
         {
             return new CalendarEventSnapshot { Subject = subject, StartUtc = Start, EndUtc = Start.AddHours(1) };

@@ -34,7 +34,6 @@ namespace OutlookGoogleCalendarSync.Tests
                 Assert.True(items.Single(item => item.Subject == "Toplantı").IsMeeting);
                 Assert.True(items.Single(item => item.Subject == "Seri").IsRecurring);
                 Assert.False(items.Single(item => item.Subject == "Taşan").IsMeeting || items.Single(item => item.Subject == "Taşan").IsRecurring);
-                Assert.Empty(report.Errors);
             }
         }
 

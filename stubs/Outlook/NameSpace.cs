@@ -55,8 +55,6 @@ namespace Microsoft.Office.Interop.Outlook
             _items = items;
         }
 
-        public int Count => _items.Count;
-
         /// <summary>
         /// Takes conditions such as "[Start] &lt; '03/01/2024 09:00'" joined by AND; values are read
         /// in the current culture, as Outlook reads them.

@@ -6,7 +6,7 @@
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
 dir=$(mkdir -p "${1:-/tmp/ogcs-try}" && cd "${1:-/tmp/ogcs-try}" && pwd)
-export XDG_CONFIG_HOME="$dir/config" GOOGLE_CALENDAR_FILE="$dir/google-calendar.json" MONO_IOMAP=all
+export XDG_CONFIG_HOME="$dir/config" GOOGLE_CALENDAR_FILE="$dir/google-calendar.json"
 app="$XDG_CONFIG_HOME/OutlookGoogleCalendarSync"
 token="$app/google-token/Google.Apis.Auth.OAuth2.Responses.TokenResponse-user"
 local_time() { date -d "$1" +%Y-%m-%dT%H:%M:%S; }
