@@ -24,8 +24,7 @@ namespace OutlookGoogleCalendarSync.Tests
                 var outlookItem = box.AddAppointment("Outlook'tan", DateTime.Now.AddDays(1));
                 var addIn = Connect(box);
 
-                box.OnUi(() => addIn.OnSyncNow(null));
-                var first = box.WaitForSyncResult();
+                var first = SyncNow(box, addIn);
 
                 Assert.Contains("Outlook'ta oluşturulan / güncellenen / silinen: 1 / 0 / 0", first);
                 Assert.Contains("Google'da oluşturulan / güncellenen / silinen: 1 / 0 / 0", first);
@@ -36,8 +35,7 @@ namespace OutlookGoogleCalendarSync.Tests
                 var pushedId = (string)box.Appointments().Single(item => item.Subject == "Outlook'tan").UserProperties.Find("GoogleEventId").Value;
                 var client = new GoogleCalendarClient();
                 await client.DeleteAsync(await client.ConnectAsync(box.Settings, CancellationToken.None), pushedId, CancellationToken.None);
-                box.OnUi(() => addIn.OnSyncNow(null));
-                var second = box.WaitForSyncResult();
+                var second = SyncNow(box, addIn);
 
                 Assert.Contains("Outlook'ta oluşturulan / güncellenen / silinen: 0 / 0 / 1", second);
                 Assert.Contains("Google'da oluşturulan / güncellenen / silinen: 0 / 0 / 1", second);
@@ -55,9 +53,7 @@ namespace OutlookGoogleCalendarSync.Tests
                 box.SaveSettings();
                 var addIn = Connect(box);
 
-                box.OnUi(() => addIn.OnSyncNow(null));
-
-                Assert.Equal(SettingsValidator.Validate(box.Settings).Summary, box.WaitForSyncResult());
+                Assert.Equal(SettingsValidator.Validate(box.Settings).Summary, SyncNow(box, addIn));
             }
         }
 
@@ -118,10 +114,10 @@ namespace OutlookGoogleCalendarSync.Tests
                 box.OnUi(() => addIn.OnSyncNow(null));
                 Assert.Contains("1 randevu var", box.AnswerMessageBox("Yes"));
                 Assert.Contains("Google'da oluşturulan / güncellenen / silinen: 1 / 0 / 0", box.WaitForSyncResult());
+                Sandbox.WaitUntil(() => addIn.GetSyncEnabled(null));
                 box.AddAppointment("Yeni randevu", DateTime.Now.AddDays(2));
-                box.OnUi(() => addIn.OnSyncNow(null));
 
-                Assert.Contains("Google'da oluşturulan / güncellenen / silinen: 1 / 0 / 0", box.WaitForSyncResult());
+                Assert.Contains("Google'da oluşturulan / güncellenen / silinen: 1 / 0 / 0", SyncNow(box, addIn));
                 Assert.True(new SettingsStore().Load().ImportExistingOutlook);
             }
         }
@@ -242,6 +238,15 @@ namespace OutlookGoogleCalendarSync.Tests
                 addIn.Ribbon_Load(ribbon);
             });
             return addIn;
+        }
+
+        /// <summary>Runs Sync now and waits until the run has ended, so the next one is not dropped.</summary>
+        private static string SyncNow(Sandbox box, AddIn addIn)
+        {
+            box.OnUi(() => addIn.OnSyncNow(null));
+            var result = box.WaitForSyncResult();
+            Sandbox.WaitUntil(() => addIn.GetSyncEnabled(null));
+            return result;
         }
 
         private static void SeedGoogle(Sandbox box, string summary)
