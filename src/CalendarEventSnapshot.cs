@@ -24,6 +24,8 @@ namespace OutlookGoogleCalendarSync.Models
 
         public DateTime LastModifiedUtc { get; set; }
 
+        public DateTime CreatedUtc { get; set; }
+
         public bool IsMeeting { get; set; }
 
         public bool IsRecurring { get; set; }

@@ -203,6 +203,7 @@ namespace OutlookGoogleCalendarSync.Services
                 StartUtc = item.Start.ToUniversalTime(),
                 EndUtc = item.End.ToUniversalTime(),
                 LastModifiedUtc = item.LastModificationTime.ToUniversalTime(),
+                CreatedUtc = item.CreationTime.ToUniversalTime(),
                 IsMeeting = item.MeetingStatus != OlMeetingStatus.olNonMeeting,
                 IsRecurring = item.IsRecurring
             };

@@ -223,12 +223,13 @@ namespace OutlookGoogleCalendarSync.Services
                 }
                 finally
                 {
-                    // The flag is cleared before the token source is disposed. Cancel tolerates
-                    // ObjectDisposedException, so a cancel that races with this block is harmless.
-                    Interlocked.Exchange(ref _running, 0);
+                    // The token source is disposed before the flag is cleared, so a run that
+                    // starts right after keeps its own. Cancel tolerates ObjectDisposedException,
+                    // so a cancel that races with this block is harmless.
                     var old = _syncCancellation;
                     _syncCancellation = null;
                     old?.Dispose();
+                    Interlocked.Exchange(ref _running, 0);
                     await _ui.InvokeAsync(RefreshRibbon)
                              .ConfigureAwait(false);
                 }
@@ -375,9 +376,11 @@ namespace OutlookGoogleCalendarSync.Services
 
                     try
                     {
+                        // Appointments created after the import answer are new, not existing ones.
                         await PushOutlookEventAsync(session,
                                                     item,
-                                                    importExisting,
+                                                    importExisting ||
+                                                    item.CreatedUtc > settings.ImportChoiceUtc,
                                                     report,
                                                     progress,
                                                     cancellationToken)
@@ -747,10 +750,10 @@ namespace OutlookGoogleCalendarSync.Services
         }
 
         /// <summary>
-        /// Returns whether unlinked Outlook items should be pushed. The user is asked at most once,
-        /// and the answer is saved. When there is nothing to import or the answer is already saved,
-        /// the saved answer is returned without asking. Automatic runs never ask, and return false
-        /// until an answer has been saved.
+        /// Returns whether existing unlinked Outlook items should be pushed. The user is asked at
+        /// most once, and the answer is saved. When there is nothing to import or the answer is
+        /// already saved, the saved answer is returned without asking. Automatic runs never ask,
+        /// and return false until an answer has been saved.
         /// </summary>
         private async Task<bool> EnsureImportChoiceAsync(SyncSettings settings,
                                                          IReadOnlyList<CalendarEventSnapshot> outlookItems,
@@ -793,6 +796,7 @@ namespace OutlookGoogleCalendarSync.Services
             }, cancellationToken).ConfigureAwait(false);
             settings.ImportExistingOutlook = choice == DialogResult.Yes;
             settings.ImportChoiceMade      = true;
+            settings.ImportChoiceUtc       = DateTime.UtcNow;
             _settings.Save(settings);
             return settings.ImportExistingOutlook;
         }
@@ -855,9 +859,8 @@ namespace OutlookGoogleCalendarSync.Services
                 {
                     continue;
                 }
-                // When link.OutlookGlobalId is null, this also matches items whose GlobalId is
-                // null.
                 if (link != null &&
+                    !string.IsNullOrEmpty(link.OutlookGlobalId) &&
                     string.Equals(item.GlobalId,
                                   link.OutlookGlobalId,
                                   StringComparison.OrdinalIgnoreCase))

@@ -1,3 +1,5 @@
+using System;
+
 namespace OutlookGoogleCalendarSync.Models
 {
     internal sealed class SyncSettings
@@ -12,6 +14,9 @@ namespace OutlookGoogleCalendarSync.Models
         public bool ImportChoiceMade { get; set; }
 
         public bool ImportExistingOutlook { get; set; }
+
+        /// <summary>When the import question was answered; appointments created later are sent either way.</summary>
+        public DateTime? ImportChoiceUtc { get; set; }
 
         public string GoogleClientId { get; set; }
 

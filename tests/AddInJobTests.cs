@@ -123,6 +123,26 @@ namespace OutlookGoogleCalendarSync.Tests
         }
 
         [Fact]
+        public void ImportAnsweredNoStillSendsAppointmentsMadeAfterwards()
+        {
+            using (var box = new Sandbox())
+            {
+                box.Settings.ImportChoiceMade = false;
+                box.SaveSettings();
+                box.AddAppointment("Eski randevu", DateTime.Now.AddDays(1));
+                var addIn = Connect(box);
+                box.OnUi(() => addIn.OnSyncNow(null));
+                box.AnswerMessageBox("No");
+                Assert.Contains("Google'da oluşturulan / güncellenen / silinen: 0 / 0 / 0", box.WaitForSyncResult());
+                Sandbox.WaitUntil(() => addIn.GetSyncEnabled(null));
+                box.AddAppointment("Yeni randevu", DateTime.Now.AddDays(2));
+
+                Assert.Contains("Google'da oluşturulan / güncellenen / silinen: 1 / 0 / 0", SyncNow(box, addIn));
+                Assert.DoesNotContain("Eski randevu", File.ReadAllText(box.GoogleFile));
+            }
+        }
+
+        [Fact]
         public void SettingsWindowValidatesSavesReschedulesAndSignsOut()
         {
             using (var box = new Sandbox())

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using OutlookGoogleCalendarSync.Helpers;
 using OutlookGoogleCalendarSync.Models;
 using OutlookGoogleCalendarSync.Services;
@@ -107,6 +108,31 @@ namespace OutlookGoogleCalendarSync.Tests
                 Assert.Equal(1, edited.UpdatedInGoogle);
                 var pulled = await client.PullAsync(session, null, Start.AddDays(-1), Start.AddDays(1), CancellationToken.None);
                 Assert.Equal("Ortak (düzenlendi)", Assert.Single(pulled.Events).Summary);
+            }
+        }
+
+        [Fact]
+        public async Task LinkWithoutGlobalIdIsNotMatchedToAnotherItemWithoutOne()
+        {
+            using (var box = new Sandbox())
+            {
+                var client = new GoogleCalendarClient();
+                var session = await client.ConnectAsync(box.Settings, CancellationToken.None);
+                var google = await client.InsertAsync(session, Snapshot("Bağlı"), CancellationToken.None);
+                var file = Path.Combine(box.Folder, "outlook.json");
+                File.WriteAllText(file, JsonConvert.SerializeObject(new object[]
+                {
+                    new { EntryID = "E2", Subject = "İlgisiz", Start = Start.AddHours(2).ToLocalTime(), End = Start.AddHours(3).ToLocalTime(), LastModificationTime = DateTime.Now.AddHours(1) },
+                    new { EntryID = "E1", Subject = "Bağlı", Start = Start.ToLocalTime(), End = Start.AddHours(1).ToLocalTime() }
+                }));
+                var map = new EventMapRepository();
+                map.Initialize();
+                map.Upsert(new EventLink { GoogleEventId = google.Id, OutlookEntryId = "E1", ContentHash = "old" });
+
+                await new SyncManager(new Microsoft.Office.Interop.Outlook.Application(file), box.Ui).SynchronizeAsync(null, CancellationToken.None, false);
+
+                var pulled = await client.PullAsync(session, null, Start.AddDays(-1), Start.AddDays(1), CancellationToken.None);
+                Assert.Equal("Bağlı", pulled.Events.Single(item => item.Id == google.Id).Summary);
             }
         }
 

@@ -30,6 +30,9 @@ namespace Microsoft.Office.Interop.Outlook
         [JsonProperty]
         public DateTime LastModificationTime { get; internal set; }
 
+        [JsonProperty]
+        public DateTime CreationTime { get; internal set; }
+
         /// <summary>Set in a seeded calendar; Outlook sets it through a recurrence pattern.</summary>
         public bool IsRecurring { get; set; }
 

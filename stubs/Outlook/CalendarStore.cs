@@ -66,6 +66,7 @@ namespace Microsoft.Office.Interop.Outlook
             item.EntryID = "00000000" + Guid.NewGuid().ToString("N").ToUpperInvariant();
             item.GlobalAppointmentID = "040000008200E00074C5B7101A82E008" + Guid.NewGuid().ToString("N").ToUpperInvariant();
             item.LastModificationTime = DateTime.Now;
+            item.CreationTime = DateTime.Now;
         }
 
         private AppointmentItem Copy(AppointmentItem item)
