@@ -599,7 +599,7 @@ namespace OutlookGoogleCalendarSync.Services
                                                 StringComparison.Ordinal);
                 // True when the Outlook item was edited after Google's last update of this event.
                 // A missing Google time counts as the earliest possible value.
-                var outlookDirtyAfterVerifiedPush =
+                var outlookEditedAfterGoogle =
                     local.LastModifiedUtc > (external.UpdatedUtc ?? DateTime.MinValue);
                 if (sameContent)
                 {
@@ -617,7 +617,7 @@ namespace OutlookGoogleCalendarSync.Services
                 // Outlook holds the newer edit. The link is stored with a hash that cannot equal a
                 // real content hash, and the item is taken back out of skipPush, so the push phase
                 // sends the Outlook version to Google.
-                if (outlookDirtyAfterVerifiedPush)
+                if (outlookEditedAfterGoogle)
                 {
                     await LinkExistingAsync(local,
                                             external,
@@ -878,7 +878,7 @@ namespace OutlookGoogleCalendarSync.Services
 
             if (!external.StartUtc.HasValue) { return null; }
 
-            CalendarEventSnapshot ambiguousCandidate = null;
+            CalendarEventSnapshot candidate = null;
             foreach (var item in outlookItems)
             {
                 if (item.IsMeeting || item.IsRecurring ||
@@ -906,10 +906,10 @@ namespace OutlookGoogleCalendarSync.Services
                 }
                 // A second candidate makes the match ambiguous, so nothing is linked and the event
                 // is upserted as a new appointment.
-                if (ambiguousCandidate != null) { return null; }
-                ambiguousCandidate = item;
+                if (candidate != null) { return null; }
+                candidate = item;
             }
-            return ambiguousCandidate;
+            return candidate;
         }
 
         private static EventLink BuildLink(ExternalEvent external,
