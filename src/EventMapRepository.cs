@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Common;
 using System.Globalization;
 using Microsoft.Data.Sqlite;
 using OutlookGoogleCalendarSync.Helpers;

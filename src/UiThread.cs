@@ -15,7 +15,7 @@ namespace OutlookGoogleCalendarSync.Helpers
         public UiThread()
         {
             // Reading Handle creates the window on this thread; BeginInvoke posts to its queue.
-            var handle = _marshal.Handle;
+            _ = _marshal.Handle;
         }
 
         public Task InvokeAsync(Action action, CancellationToken cancellationToken = default(CancellationToken))
